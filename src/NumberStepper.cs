@@ -126,7 +126,7 @@ internal sealed class NumberStepper : Control
 
     /// WinForms sizes are logical pixels. These stepper dimensions need one conversion so the
     /// click area has the same physical size on scaled screens.
-    private int Px(int px) => px * DeviceDpi / 96;
+    private int Px(int px) => px * Look.Dpi(this) / 96;
 
     /// <summary>
     /// Uses the Unicode minus sign, and shows a plus only when the range allows negatives: with min

@@ -921,7 +921,7 @@ sealed class TrackWindow : Form, IMessageFilter
     {
         base.OnHandleCreated(e);
         // The DPI is known only once the handle exists; at 120 DPI the minimum is 250 by 150.
-        MinimumSize = new Size(minimumWidth * DeviceDpi / 96, minimumHeight * DeviceDpi / 96);
+        MinimumSize = new Size(minimumWidth * Look.Dpi(this) / 96, minimumHeight * Look.Dpi(this) / 96);
         ShowEdge();
         // Topmost takes effect only once the handle exists.
         if (settings.OnTop) { SetWindowPos(Handle, hwndTopmost, 0, 0, 0, 0, swNoMove | swNoSize | swNoActivate); }
@@ -937,7 +937,7 @@ sealed class TrackWindow : Form, IMessageFilter
             // they are negative, and reading them unsigned would put the point far off the window.
             var at = new Point((short)(long)m.LParam, (short)((long)m.LParam >> 16));
             var hit = Hit(at);
-            if (hit != 0) { m.Result = hit; return; }
+            if (hit != 0) { m.Result = (IntPtr)hit; return; }
         }
         // The base handler runs first so the checks below see the message after Windows and the
         // form have handled it.
@@ -961,6 +961,7 @@ sealed class TrackWindow : Form, IMessageFilter
         }
     }
 
+#if !MONO
     protected override void OnDpiChanged(DpiChangedEventArgs e)
     {
         base.OnDpiChanged(e);
@@ -972,9 +973,10 @@ sealed class TrackWindow : Form, IMessageFilter
         PlaceBar();
         ShowEdge();
     }
+#endif
 
     /// <summary>How far in from the window's border a drag resizes it.</summary>
-    int Edge => 5 * DeviceDpi / 96;
+    int Edge => 5 * Look.Dpi(this) / 96;
 
     /// <summary>Only a plain window has borders to drag.</summary>
     bool Resizable() => WindowState == FormWindowState.Normal && !full;

@@ -1,0 +1,64 @@
+using System.Text.Json;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
+
+namespace InitiativeTrack;
+
+/// A TrackWindow as the program starts it, with the page's two ends: what the program said and
+/// what the page does. Settings and picked files live in a folder of the test run's own.
+sealed class Page : IDisposable
+{
+    static Page()
+    {
+        var home = Path.Combine(Path.GetTempPath(), "initiative-tests-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+        Settings = Path.Combine(home, "config", "GardeLin", "MonstrousInitiative", "settings.json");
+        // As Program.Main does before any window.
+        Velopack.VelopackApp.Build().Run();
+    }
+
+    public static readonly string Settings;
+
+    public Page(string? url = null)
+    {
+        // Each window starts from no saved settings, as on a first run.
+        File.Delete(Settings);
+        Window = new TrackWindow(url);
+        Window.Show();
+        Pump();
+    }
+
+    public TrackWindow Window { get; }
+    public CoreWebView2 Core => Window.Controls.OfType<WebView2>().Single().CoreWebView2!;
+    public BarWindow Bar => Window.OwnedForms.OfType<BarWindow>().Single();
+
+    /// The messages the program posted to the page, as JSON.
+    public List<JsonElement> Posts => Core.Sent.Where(l => l.StartsWith("post ")).Select(l => JsonDocument.Parse(l[5..]).RootElement).ToList();
+
+    /// Posts with a property of that name, newest last.
+    public List<JsonElement> Told(string name) => Posts.Where(p => p.TryGetProperty(name, out _)).ToList();
+
+    /// Something the page does, in the stand-in's line format.
+    public void Play(string line)
+    {
+        Core.Play(line);
+        Pump();
+    }
+
+    public Button Button(string name) => Bar.Controls.OfType<Control>().SelectMany(c => c.Controls.OfType<Button>().Append(c as Button)).OfType<Button>().First(b => b.AccessibleName == name);
+
+    public static T Open<T>() where T : Form => Application.OpenForms.OfType<T>().Single();
+
+    public static void Pump()
+    {
+        for (var i = 0; i < 5; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(10); }
+    }
+
+    public void Dispose()
+    {
+        Window.Close();
+        Window.Dispose();
+        Pump();
+    }
+}
