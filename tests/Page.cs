@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -57,6 +58,8 @@ sealed class Page : IDisposable
 
     public void Dispose()
     {
+        // The window's timers outlive it: the program ends with its window, a test run goes on.
+        foreach (var timer in typeof(TrackWindow).GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Select(f => f.GetValue(Window)).OfType<Timer>()) { timer.Stop(); }
         Window.Close();
         Window.Dispose();
         Pump();
