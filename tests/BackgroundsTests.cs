@@ -2,7 +2,7 @@ using System.Drawing.Imaging;
 
 namespace InitiativeTrack;
 
-public sealed class BackgroundsTests : IDisposable
+public sealed class BackgroundsTests
 {
     const string Settings = """{"settings":[{"name":"background","label":"Background","value":"castle","options":[],"shows":"image","fit":"cover","size":"100","position":"center","flip":"off","speed":"100","color":"#202020","saved":"no"}]}""";
     static readonly string Red = Png(Color.Red), Green = Png(Color.Green), Blue = Png(Color.Blue);
@@ -37,13 +37,6 @@ public sealed class BackgroundsTests : IDisposable
 
     /// The pictures the open dialog shows now.
     static List<Button> Tiles() => All(Page.Open<BackgroundsWindow>()).OfType<Button>().Where(b => b.Visible && b.Size == new Size(132, 100)).ToList();
-
-    /// Under Mono a form is not closed with its owner, so a dialog left open would be found by the next test.
-    public void Dispose()
-    {
-        foreach (var dialog in Application.OpenForms.OfType<BackgroundsWindow>().ToList()) { dialog.Close(); }
-        Page.Pump();
-    }
 
     [Fact]
     public void ThePictureClickedBecomesTheBackground()

@@ -60,6 +60,8 @@ sealed class Page : IDisposable
     {
         // The window's timers outlive it: the program ends with its window, a test run goes on.
         foreach (var timer in typeof(TrackWindow).GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Select(f => f.GetValue(Window)).OfType<Timer>()) { timer.Stop(); }
+        // Windows closes owned windows with their owner; Mono leaves them open for the next test to find.
+        foreach (var owned in Window.OwnedForms) { owned.Close(); }
         Window.Close();
         Window.Dispose();
         Pump();

@@ -2,15 +2,8 @@ using System.Reflection;
 
 namespace InitiativeTrack;
 
-public sealed class SettingsTests : IDisposable
+public sealed class SettingsTests
 {
-    /// Windows closes owned windows with their owner and Mono leaves them open, so each test
-    /// closes its own before the next one looks for a window.
-    public void Dispose()
-    {
-        foreach (var form in Application.OpenForms.OfType<Form>().Where(f => f is SettingsWindow or ColorWindow).ToList()) { form.Close(); }
-    }
-
     static string Rows(string theme, string text) =>
         $$"""{"settings":[{"name":"theme","label":"Theme","value":"{{theme}}","options":[{"value":"dark","label":"Dark"},{"value":"light","label":"Light"}]},""" +
         $$"""{"name":"text","label":"Text","value":"{{text}}","options":[{"value":"#ffffff","label":"White"},{"value":"#000000","label":"Black"},{"value":"color","label":"Pick"}]}]}""";
