@@ -11,6 +11,17 @@ public sealed class StartTests
         Assert.Equal(5, page.Told("band").Last().GetProperty("band").GetInt32());
     }
 
+    /// A line the page garbles is dropped, and the next one still turns the window.
+    [Fact]
+    public void TheWindowTurnsWithThePageAfterAnUnreadableMessage()
+    {
+        using var page = new Page();
+        page.Play("{not json");
+        page.Play("""{"direction":"vertical","need":300}""");
+        Assert.Equal("vertical", page.Told("edge").Last().GetProperty("direction").GetString());
+        Assert.Equal(300, page.Window.Width);
+    }
+
     [Fact]
     public void AForeignAddressStillOpensHome()
     {
