@@ -5,7 +5,8 @@ sealed class ColorWindow : Form
 {
     /// <summary>A few common choices; any other colour is typed as its code.</summary>
     static readonly string[] Swatches = ["#000000", "#ffffff", "#808080", "#c42b1c", "#f7630c", "#ffb900", "#107c10", "#0078d4", "#8764b8"];
-    static readonly Color Danger = Color.FromArgb(196, 43, 28);
+    /// <summary>The mark of a refused code, here and on the backgrounds dialog's colour page.</summary>
+    internal static readonly Color Danger = Color.FromArgb(196, 43, 28);
     readonly TextBox code;
     readonly Action<string> chosen;
 
@@ -45,10 +46,16 @@ sealed class ColorWindow : Form
     /// <summary>A code as #rrggbb goes to the page and closes the window; anything else is marked and stays.</summary>
     void Take(string text)
     {
-        var typed = "#" + text.Trim().TrimStart('#').ToLowerInvariant();
-        if (typed.Length != 7 || !typed.Skip(1).All(Uri.IsHexDigit)) { code.ForeColor = Danger; return; }
+        if (Code(text) is not { } typed) { code.ForeColor = Danger; return; }
         chosen(typed);
         Close();
+    }
+
+    /// <summary>The text as a #rrggbb code in lower case, or null when it is none.</summary>
+    internal static string? Code(string text)
+    {
+        var typed = "#" + text.Trim().TrimStart('#').ToLowerInvariant();
+        return typed.Length == 7 && typed.Skip(1).All(Uri.IsHexDigit) ? typed : null;
     }
 
     protected override bool ProcessDialogKey(Keys keyData)
