@@ -47,7 +47,7 @@ sealed class Page : IDisposable
         Pump();
     }
 
-    public Button Button(string name) => Bar.Controls.OfType<Control>().SelectMany(c => c.Controls.OfType<Button>().Append(c as Button)).OfType<Button>().First(b => b.AccessibleName == name);
+    public Button Button(string name) => Bar.Controls.OfType<TitleBar>().Single().Controls.OfType<Button>().First(b => b.AccessibleName == name);
 
     public static T Open<T>() where T : Form => Application.OpenForms.OfType<T>().Single();
 
