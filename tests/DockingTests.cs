@@ -19,4 +19,19 @@ public sealed class DockingTests
         Assert.Equal(new Rectangle(work.Left, work.Top, work.Width, thickness), page.Window.Bounds);
         Assert.Equal("horizontal", page.Told("edge").Last().GetProperty("direction").GetString());
     }
+
+    [Fact]
+    public void FullScreenTakesTheWholeScreenAndEscapeBringsTheWindowBack()
+    {
+        using var page = new Page();
+        var before = page.Window.Bounds;
+        page.Window.Shortcut(Keys.F11);
+        Page.Pump();
+        Assert.Equal(Screen.FromControl(page.Window).Bounds, page.Window.Bounds);
+        Assert.Equal(0, page.Told("band").Last().GetProperty("band").GetInt32());
+        page.Window.Shortcut(Keys.Escape);
+        Page.Pump();
+        Assert.Equal(before, page.Window.Bounds);
+        Assert.Equal(5, page.Told("band").Last().GetProperty("band").GetInt32());
+    }
 }

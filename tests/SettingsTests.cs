@@ -25,17 +25,6 @@ public sealed class SettingsTests
         Page.Pump();
     }
 
-    /// A key as the message loop hands it on: first to the key processing, then to the control.
-    static void Press(Control control, Keys key)
-    {
-        var message = Message.Create(control.Handle, 0x100, (IntPtr)key, IntPtr.Zero);
-        if (!control.PreProcessMessage(ref message))
-        {
-            typeof(Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(control, [message]);
-        }
-        Page.Pump();
-    }
-
     static string Option(Page page) => page.Told("option").Single().GetProperty("option").GetRawText();
 
     [Fact]
@@ -67,12 +56,12 @@ public sealed class SettingsTests
         Assert.Equal("#ffffff", code.Text);
 
         code.Text = "#12";
-        Press(code, Keys.Enter);
+        Page.Press(code, Keys.Enter);
         Assert.Empty(page.Told("option"));
         Assert.True(color.Visible);
 
         code.Text = "#12AB34";
-        Press(code, Keys.Enter);
+        Page.Press(code, Keys.Enter);
         Assert.Equal("""{"name":"text","value":"#12ab34"}""", Option(page));
         Assert.Empty(Application.OpenForms.OfType<ColorWindow>());
     }
