@@ -628,9 +628,10 @@ sealed class TrackWindow : Form, IMessageFilter
             // room needed and no turn changes nothing.
             var turned = wasVertical != settings.Vertical;
             // The sizes are read in the old direction, so the current thickness becomes the new
-            // length after a turn.
-            var along = settings.Vertical ? Width : Height;
-            var across = settings.Vertical ? Height : Width;
+            // length after a turn; in full screen they are the normal window's, kept in before.
+            var normal = full ? before.Size : Size;
+            var along = settings.Vertical ? normal.Width : normal.Height;
+            var across = settings.Vertical ? normal.Height : normal.Width;
             // The page may say how much room its content needs.
             if (document.RootElement.TryGetProperty("need", out var needed)
                 && needed.TryGetInt32(out var need) && need > 0)
@@ -642,12 +643,14 @@ sealed class TrackWindow : Form, IMessageFilter
             else if (!turned) { return; }
             settings.Vertical = wasVertical;
             // A maximized window has the whole screen, so the new size waits for the normal one.
-            if (full) { ToEdge(); return; }
             if (WindowState != FormWindowState.Normal) { return; }
             var fit = Screen.FromRectangle(Bounds).WorkingArea;
-            ToEdge(wasVertical
-                ? new Size(along, Math.Min(turned ? across : Height, fit.Height))
-                : new Size(Math.Min(turned ? across : Width, fit.Width), along));
+            var size = wasVertical
+                ? new Size(along, Math.Min(turned ? across : normal.Height, fit.Height))
+                : new Size(Math.Min(turned ? across : normal.Width, fit.Width), along);
+            // Full screen keeps the new size for the window it gives back when it ends.
+            if (full) { before.Size = size; ToEdge(); return; }
+            ToEdge(size);
             Remember();
         }
         catch { /* A message that cannot be read is ignored. */ }

@@ -58,7 +58,8 @@ public sealed class BackgroundsTests
     [Fact]
     public void ARowWithoutIdIsLeftOutAndAnOldAnswerOpensNothing()
     {
-        using var page = Asked(Row(Id("castle"), "Castle", "image", Red), Row("", "Broken", "image", Blue), Row(Id("forest"), "Forest", "image", Green));
+        using var page = Asked(Row(Id("castle"), "Castle", "image", Red), Row("", "Broken", "image", Blue), Row(Id("forest"), "Forest", "image", Green),
+            """{"id":"moss","name":"Moss","kind":"image","picture":null}""");
         page.Play(Drawn(0, Red, Green));
         Assert.Empty(Application.OpenForms.OfType<BackgroundsWindow>());
         page.Play(Drawn(1, Red, Green));

@@ -33,5 +33,14 @@ public sealed class DockingTests
         Page.Pump();
         Assert.Equal(before, page.Window.Bounds);
         Assert.Equal(5, page.Told("band").Last().GetProperty("band").GetInt32());
+
+        // A turn of the page in full screen is the docked window's shape once it ends.
+        var thickness = page.Window.Height;
+        page.Window.Shortcut(Keys.Control | Keys.Up);
+        page.Window.Shortcut(Keys.F11);
+        page.Play("{\"direction\":\"vertical\"}");
+        page.Window.Shortcut(Keys.Escape);
+        Page.Pump();
+        Assert.Equal(new Size(thickness, Screen.FromControl(page.Window).WorkingArea.Height), page.Window.Size);
     }
 }
