@@ -321,9 +321,9 @@ sealed class TrackWindow : Form, IMessageFilter
         // the page's menu with the program's.
         core.Settings.AreDefaultContextMenusEnabled = true;
         core.Settings.IsStatusBarEnabled = false;
-        /// <summary>No inspector; the tools in use must look like a program, not a web page.</summary>
+        // No inspector; the tools in use must look like a program, not a web page.
         core.Settings.AreDevToolsEnabled = false;
-        /// <summary>A passthrough window needs the page to declare what is draggable.</summary>
+        // A passthrough window needs the page to declare what is draggable.
         core.Settings.IsNonClientRegionSupportEnabled = true;
 
         // The folder picked files are copied into.
