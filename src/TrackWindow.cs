@@ -369,7 +369,7 @@ sealed class TrackWindow : Form, IMessageFilter
             if (Ours(e.Uri)) { core.Navigate(e.Uri); }
             else { Browse(e.Uri); }
         };
-        core.WebMessageReceived += (_, e) => Turned(e.WebMessageAsJson);
+        core.WebMessageReceived += (_, e) => Received(e.WebMessageAsJson);
         core.ContentLoading += (_, _) =>
         {
             // A new page has none until it says again, so the old one must not open Settings on its own.
@@ -509,7 +509,7 @@ sealed class TrackWindow : Form, IMessageFilter
         if (edge is not null)
         {
             settings.Docked = true;
-            Dragged(edge, Screen.FromPoint(at));
+            DockAt(edge, Screen.FromPoint(at));
         }
         else if (settings.Docked)
         {
@@ -542,7 +542,7 @@ sealed class TrackWindow : Form, IMessageFilter
     long menuClosedAt, settingsClosedAt;
 
     /// <summary>Messages from the page.</summary>
-    void Turned(string json)
+    void Received(string json)
     {
         try
         {
@@ -623,10 +623,10 @@ sealed class TrackWindow : Form, IMessageFilter
                 return;
             }
             if (!document.RootElement.TryGetProperty("direction", out var direction)) { return; }
-            var wasVertical = direction.GetString() == "vertical";
+            var vertical = direction.GetString() == "vertical";
             // Turned only when the page's direction differs from the one kept; a message with no
             // room needed and no turn changes nothing.
-            var turned = wasVertical != settings.Vertical;
+            var turned = vertical != settings.Vertical;
             // The sizes are read in the old direction, so the current thickness becomes the new
             // length after a turn; in full screen they are the normal window's, kept in before.
             var normal = full ? before.Size : Size;
@@ -641,11 +641,11 @@ sealed class TrackWindow : Form, IMessageFilter
                 along = need;
             }
             else if (!turned) { return; }
-            settings.Vertical = wasVertical;
+            settings.Vertical = vertical;
             // A maximized window has the whole screen, so the new size waits for the normal one.
             if (WindowState != FormWindowState.Normal) { return; }
             var fit = Screen.FromRectangle(Bounds).WorkingArea;
-            var size = wasVertical
+            var size = vertical
                 ? new Size(along, Math.Min(turned ? across : normal.Height, fit.Height))
                 : new Size(Math.Min(turned ? across : normal.Width, fit.Width), along);
             // Full screen keeps the new size for the window it gives back when it ends.
@@ -793,22 +793,22 @@ sealed class TrackWindow : Form, IMessageFilter
         if (full) { SetFull(false); } // docking needs the normal window
         if (WindowState != FormWindowState.Normal) { WindowState = FormWindowState.Normal; }
         settings.Docked = true;
-        Dragged(to, on);
+        DockAt(to, on);
         PlaceBar();
         ShowEdge();
         Remember();
     }
 
     /// <summary>Docks to an edge, keeping the window's thickness when its direction turns.</summary>
-    void Dragged(string to, Screen on)
+    void DockAt(string to, Screen on)
     {
         settings.Edge = to;
-        var dragged = to is "left" or "right";
+        var vertical = to is "left" or "right";
         // The thickness is read in the old direction before it changes, so a window 300 thick
         // keeps 300 thick when moved from the top to the left.
         var across = settings.Vertical ? Width : Height;
-        settings.Vertical = dragged;
-        ToEdge(dragged ? new Size(across, Height) : new Size(Width, across), on);
+        settings.Vertical = vertical;
+        ToEdge(vertical ? new Size(across, Height) : new Size(Width, across), on);
     }
 
     /// <summary>Opens the program's menu; opened from the keyboard, it shows the letter underlines at once.</summary>
