@@ -32,13 +32,13 @@ sealed class TrackWindow : Form, IMessageFilter
     const int gwlExStyle = -20;
     const int exTopmost = 0x8;
     static readonly IntPtr hwndTopmost = new(-1);
-    const uint swNoSize = 0x1, swNoMove = 0x2, swNoActivate = 0x10;
+    const uint swpNoSize = 0x1, swpNoMove = 0x2, swpNoActivate = 0x10;
     const uint gwHwndNext = 2;
     const int wmNcHitTest = 0x84, wmGetMinMaxInfo = 0x24, wmSizing = 0x214, wmNcLButtonDown = 0xA1;
     const int wmMouseMove = 0x200, wmLButtonDown = 0x201;
     const int wsSysMenu = 0x80000, wsMinimizeBox = 0x20000, wsMaximizeBox = 0x10000;
     const int minimumWidth = 200, minimumHeight = 120;
-    const int Hw = 10, He = 11, Hn = 12, Hnw = 13, Hne = 14, Hs = 15, Hsw = 16, Hse = 17;
+    const int htLeft = 10, htRight = 11, htTop = 12, htTopLeft = 13, htTopRight = 14, htBottom = 15, htBottomLeft = 16, htBottomRight = 17;
 
     [DllImport("user32.dll")] static extern IntPtr GetWindow(IntPtr h, uint relation);
     [DllImport("user32.dll")] static extern IntPtr GetDesktopWindow();
@@ -267,7 +267,7 @@ sealed class TrackWindow : Form, IMessageFilter
             // Roughly once a second, the window stays on top even if another window took its place.
             if (settings.OnTop && (GetWindowLong(Handle, gwlExStyle) & exTopmost) == 0)
             {
-                SetWindowPos(Handle, hwndTopmost, 0, 0, 0, 0, swNoMove | swNoSize | swNoActivate);
+                SetWindowPos(Handle, hwndTopmost, 0, 0, 0, 0, swpNoMove | swpNoSize | swpNoActivate);
             }
             if (!settings.Docked) { return; }
             // A full screen program on the same screen changes the area a docked window spans.
@@ -481,7 +481,7 @@ sealed class TrackWindow : Form, IMessageFilter
         TopMost = on;
         // Setting TopMost alone may leave other topmost windows above it; this brings it to the
         // front of that band without moving or focusing it.
-        if (on) { SetWindowPos(Handle, hwndTopmost, 0, 0, 0, 0, swNoMove | swNoSize | swNoActivate); }
+        if (on) { SetWindowPos(Handle, hwndTopmost, 0, 0, 0, 0, swpNoMove | swpNoSize | swpNoActivate); }
         onTop.Checked = on;
         settings.OnTop = on;
         settings.Save();
@@ -553,7 +553,7 @@ sealed class TrackWindow : Form, IMessageFilter
             {
                 var hit = where.GetString() switch
                 {
-                    "n" => Hn, "s" => Hs, "w" => Hw, "e" => He, "nw" => Hnw, "ne" => Hne, "sw" => Hsw, "se" => Hse,
+                    "n" => htTop, "s" => htBottom, "w" => htLeft, "e" => htRight, "nw" => htTopLeft, "ne" => htTopRight, "sw" => htBottomLeft, "se" => htBottomRight,
                     _ => 0,
                 };
                 if (hit != 0 && Resizable()) { StartResize(hit); }
@@ -927,7 +927,7 @@ sealed class TrackWindow : Form, IMessageFilter
         MinimumSize = new Size(minimumWidth * Look.Dpi(this) / 96, minimumHeight * Look.Dpi(this) / 96);
         ShowEdge();
         // Topmost takes effect only once the handle exists.
-        if (settings.OnTop) { SetWindowPos(Handle, hwndTopmost, 0, 0, 0, 0, swNoMove | swNoSize | swNoActivate); }
+        if (settings.OnTop) { SetWindowPos(Handle, hwndTopmost, 0, 0, 0, 0, swpNoMove | swpNoSize | swpNoActivate); }
     }
 
     /// <summary>Where the borderless window can be grabbed in each way, since there is no standard frame to do it.</summary>
@@ -997,14 +997,14 @@ sealed class TrackWindow : Form, IMessageFilter
         var bottom = inside.Y >= Height - Edge;
         // Corners are tested before sides, so a point on both a top and a left band resizes
         // diagonally.
-        if (top && left) { return Hnw; }
-        if (top && right) { return Hne; }
-        if (bottom && left) { return Hsw; }
-        if (bottom && right) { return Hse; }
-        if (left) { return Hw; }
-        if (right) { return He; }
-        if (top) { return Hn; }
-        if (bottom) { return Hs; }
+        if (top && left) { return htTopLeft; }
+        if (top && right) { return htTopRight; }
+        if (bottom && left) { return htBottomLeft; }
+        if (bottom && right) { return htBottomRight; }
+        if (left) { return htLeft; }
+        if (right) { return htRight; }
+        if (top) { return htTop; }
+        if (bottom) { return htBottom; }
         return 0;
     }
 
@@ -1054,9 +1054,9 @@ sealed class TrackWindow : Form, IMessageFilter
             return true;
         }
         // The cursor the border would show.
-        Cursor.Current = hit is Hw or He ? Cursors.SizeWE
-            : hit is Hn or Hs ? Cursors.SizeNS
-            : hit is Hnw or Hse ? Cursors.SizeNWSE : Cursors.SizeNESW;
+        Cursor.Current = hit is htLeft or htRight ? Cursors.SizeWE
+            : hit is htTop or htBottom ? Cursors.SizeNS
+            : hit is htTopLeft or htBottomRight ? Cursors.SizeNWSE : Cursors.SizeNESW;
         // The move still goes on to the control, which may set its own cursor afterwards.
         return false;
     }
