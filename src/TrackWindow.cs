@@ -818,9 +818,9 @@ sealed class TrackWindow : Form, IMessageFilter
         menu.Show(at);
         if (!keyed) { return; }
         // Windows hides the letter underlines until a key is pressed in the menu.
-        var control = typeof(ToolStripManager).GetNestedType("ModalMenuFilter", BindingFlags.NonPublic);
-        var instance = control?.GetProperty("Instance", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null);
-        control?.GetProperty("ShowUnderlines", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)?.SetValue(instance, true);
+        var filterType = typeof(ToolStripManager).GetNestedType("ModalMenuFilter", BindingFlags.NonPublic);
+        var filter = filterType?.GetProperty("Instance", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null);
+        filterType?.GetProperty("ShowUnderlines", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)?.SetValue(filter, true);
         menu.Invalidate();
     }
 
@@ -1147,7 +1147,7 @@ sealed class TrackWindow : Form, IMessageFilter
         if (full) { Bounds = Screen.FromRectangle(Bounds).Bounds; TellEdge(settings.Edge); return; }
         // An undocked or maximized window only takes the new size, and the page is told the far
         // edge if it sits there.
-        if (!settings.Docked || WindowState != FormWindowState.Normal) { if (wanted is { } z) { Size = z; } TellEdge(AlignEdge()); return; }
+        if (!settings.Docked || WindowState != FormWindowState.Normal) { if (wanted is { } newSize) { Size = newSize; } TellEdge(AlignEdge()); return; }
         var screen = on ?? Screen.FromRectangle(Bounds);
         // Over the taskbar too while a full screen program covers the screen.
         var work = FullScreen.Covers(screen, Handle) ? screen.Bounds : screen.WorkingArea;
@@ -1273,9 +1273,9 @@ sealed class TrackWindow : Form, IMessageFilter
             if (done[i].Length == 0) { continue; } // the page could not draw this one
             try
             {
-                var real = done[i];
+                var url = done[i];
                 // Everything after the first comma is the base64 data.
-                using var stream = new MemoryStream(Convert.FromBase64String(real[(real.IndexOf(',') + 1)..]));
+                using var stream = new MemoryStream(Convert.FromBase64String(url[(url.IndexOf(',') + 1)..]));
                 using var source = Image.FromStream(stream);
                 // A copy, so the stream can be closed.
                 pictures[drawing[i]] = new Bitmap(source);
@@ -1308,13 +1308,13 @@ sealed class TrackWindow : Form, IMessageFilter
         // In full screen the choice is kept, and the window maximizes once full screen ends.
         if (full) { wasMaximized = true; return; }
         if (WindowState == FormWindowState.Maximized) { return; }
-        var on = backgroundsWindow;
+        var dialog = backgroundsWindow;
         // The dialog is held while the window maximizes, so the state change does not close or
         // move it.
-        on?.Hold(true);
+        dialog?.Hold(true);
         try { WindowState = FormWindowState.Maximized; }
-        finally { on?.Hold(false); }
-        if (on is not null && !on.IsDisposed) { on.Activate(); } // back to the dialog
+        finally { dialog?.Hold(false); }
+        if (dialog is not null && !dialog.IsDisposed) { dialog.Activate(); } // back to the dialog
     }
 
     /// <summary>Removes the files picked before.</summary>
@@ -1345,13 +1345,13 @@ sealed class TrackWindow : Form, IMessageFilter
         try
         {
             // The backgrounds dialog owns the file dialog while it is open.
-            var backdrop = backgroundsWindow;
-            backdrop?.Hold(true);
+            var owner = backgroundsWindow;
+            owner?.Hold(true);
             DialogResult result;
             // A blocking dialog, owned by the backgrounds dialog when it is open so it stays above
             // it.
-            try { result = dialog.ShowDialog(backdrop ?? (IWin32Window)this); }
-            finally { backdrop?.Hold(false); }
+            try { result = dialog.ShowDialog(owner ?? (IWin32Window)this); }
+            finally { owner?.Hold(false); }
             if (result != DialogResult.OK)
             {
                 if (round == pickRound) { picking = false; } // not when the page moved on meanwhile
