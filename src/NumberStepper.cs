@@ -250,11 +250,9 @@ internal sealed class NumberStepper : Control
         // Partial input such as a lone minus fails to parse and leaves the value as it was.
         if (!double.TryParse(digits.Replace('−', '-').Replace("+", ""), NumberStyles.Float,
                              CultureInfo.InvariantCulture, out var n) || !double.IsFinite(n)) return;
-        // Clamping before the cast keeps huge entries like "1e20" within int range.
-        var clamped = (int)Math.Round(Math.Clamp(n, min, max));
-        // While typing the field covers the text, so only listeners and accessibility are told,
-        // not the painting.
-        value = clamped;
+        // Clamping before the cast keeps huge entries like "1e20" within int range. While typing
+        // the field covers the text, so only listeners and accessibility are told, not the painting.
+        value = (int)Math.Round(Math.Clamp(n, min, max));
         typedSent = true;
         Changed?.Invoke(value);
         AccessibilityNotifyClients(AccessibleEvents.ValueChange, -1);

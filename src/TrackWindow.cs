@@ -1091,7 +1091,7 @@ sealed class TrackWindow : Form, IMessageFilter
             var near = settingsWindow?.Bounds ?? Bounds;
             // The color window opens after this call returns, when the settings window has
             // finished handling the click.
-            BeginInvoke(new Action(() => OpenColor(name, near)));
+            BeginInvoke(() => OpenColor(name, near));
             return;
         }
         Tell(name, value);
@@ -1296,7 +1296,7 @@ sealed class TrackWindow : Form, IMessageFilter
         var opened = new BackgroundsWindow(this, wantedNear, kind, Backdrop(), backgrounds, pictures, listFailed,
             Tell,
             id => { Tell("background", id); MaximizeForBackground(); },
-            () => BeginInvoke(new Action(PickFile)));
+            () => BeginInvoke(PickFile));
         opened.FormClosed += (_, _) => { if (backgroundsWindow == opened) { backgroundsWindow = null; } };
         backgroundsWindow = opened;
         opened.Show();
